@@ -91,15 +91,15 @@ namespace HCD900line
             this_patch_path = Application.StartupPath + "\\lib\\";
             this_update_file = Application.StartupPath + "\\UpdateHCD900line.exe";
 
-            official_img_path = "http://www.vendor-updates.example/updata/data20/Image/";
-            official_mdb_file = "http://www.vendor-updates.example/updata/data20/hcd900line.mdb";
-            official_jar_file = "http://www.vendor-updates.example/updata/Hcd900a.jar";
-            official_exe_file = "http://www.vendor-updates.example/updata/data20/HCD900line.exe";
-            official_jar_version_file = "http://www.vendor-updates.example/updata/version.ini";
-            official_exe_version_file = "http://www.vendor-updates.example/updata/data20/exe_version.txt";
-            ftp_img_path = "ftp://www.vendor-updates.example/updata/data20/Image/";
-            official_patch_path = "http://www.vendor-updates.example/updata/jar/";
-            official_update_file = "http://www.vendor-updates.example/updata/data20/UpdateHCD900line.exe";
+            official_img_path = Properties.Settings.Default.UpdateUrl + "data20/Image/";
+            official_mdb_file = Properties.Settings.Default.UpdateUrl + "data20/hcd900line.mdb";
+            official_jar_file = Properties.Settings.Default.UpdateUrl + "Hcd900a.jar";
+            official_exe_file = Properties.Settings.Default.UpdateUrl + "data20/HCD900line.exe";
+            official_jar_version_file = Properties.Settings.Default.UpdateUrl + "version.ini";
+            official_exe_version_file = Properties.Settings.Default.UpdateUrl + "data20/exe_version.txt";
+            ftp_img_path = Properties.Settings.Default.UpdateFtpUrl + "data20/Image/";
+            official_patch_path = Properties.Settings.Default.UpdateUrl + "jar/";
+            official_update_file = Properties.Settings.Default.UpdateUrl + "data20/UpdateHCD900line.exe";
 
          
 
@@ -447,9 +447,9 @@ namespace HCD900line
                             {
                                 if (this_size < 3000)
                                 {
-                                    Console.WriteLine(allFile[i]+"毀損，修復中...");
-                                    official_img_file = official_img_path + allFile[i];
-                                    this_img_file = this_img_path + allFile[i];
+                                    Console.WriteLine(allFile[i].Name+"毀損，修復中...");
+                                    official_img_file = official_img_path + allFile[i].Name;
+                                    this_img_file = this_img_path + allFile[i].Name;
                                     client.DownloadFile(official_img_file, this_img_file);
                                     Console.WriteLine("OK");
                                     Console.WriteLine("");
