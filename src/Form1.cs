@@ -163,7 +163,8 @@ namespace HCD900line
                     try
                     {
                         Console.WriteLine("下載最新版本中...");
-                        client.DownloadFile(official_jar_file, this_jar_file);
+                        client.DownloadFile(official_jar_file, tmp_file);
+                        File.Copy(tmp_file, this_jar_file, true);
                         Console.WriteLine("OK");
                         Console.WriteLine("");
                         Console.WriteLine("");
@@ -304,7 +305,8 @@ namespace HCD900line
                     try
                     {
                         Console.WriteLine("下載最新資料庫...");
-                        client.DownloadFile(official_mdb_file, this_mdb_file);
+                        client.DownloadFile(official_mdb_file, tmp_file);
+                        File.Copy(tmp_file, this_mdb_file, true);
                         Console.WriteLine("OK");
                         Console.WriteLine("");
                         Console.WriteLine("");
@@ -340,7 +342,7 @@ namespace HCD900line
                             {
 
                                 tmp = reader.ReadLine();
-                                if (tmp.Contains(".jpg"))
+                                if (tmp != null && tmp.Contains(".jpg"))
                                 {
                                     string good = this_img_path + tmp;
 
@@ -368,8 +370,11 @@ namespace HCD900line
                         }
                         catch
                         {
-
+                            Console.WriteLine("下載失敗");
+                            Console.WriteLine("");
                         }
+                        reader.Close();
+                        response.Close();
                     }
                     catch
                     {

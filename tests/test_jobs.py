@@ -148,3 +148,15 @@ def test_other_language_leaves_database_and_images(tmp_path, server):
                          "lib/Image/a.jpg": "small"})
     assert (install / "lib/hcd900line.mdb").read_text() == "small"
     assert (install / "lib/Image/a.jpg").read_text() == "small"
+
+
+def test_failed_update_keeps_jar_and_database(tmp_path, server):
+    folder, ports = server
+    write(folder, {"version.ini": "2.0\n"})
+    (folder / "Hcd900a.jar").unlink()
+    (folder / "data20/hcd900line.mdb").unlink()
+    install = tmp_path / "install"
+    out = run(install, ports, {"lib/version.ini": "1.0", "lib/Language.d": "中文", "hcd900line.jar": JAR, "lib/hcd900line.mdb": "mine"})
+    assert (install / "hcd900line.jar").read_bytes() == JAR and opened(install) in out
+    assert (install / "lib/hcd900line.mdb").read_text() == "mine"
+    assert (install / "lib/version.ini").read_text().strip() == "1.0"
