@@ -344,14 +344,13 @@ namespace HCD900line
                                 tmp = reader.ReadLine();
                                 if (tmp != null && tmp.Contains(".jpg"))
                                 {
-                                    string good = this_img_path + tmp;
+                                    this_img_file = this_img_path + tmp;
 
-                                    if (IsInsideFolder(good, this_img_path) && File.Exists(good) == false)
+                                    if (IsInsideFolder(this_img_file, this_img_path) && File.Exists(this_img_file) == false)
                                     {
                                         try
                                         {
                                             official_img_file = official_img_path + tmp;
-                                            this_img_file = this_img_path + tmp;
 
                                             Console.WriteLine(tmp + "下載中...");
                                             client.DownloadFile(official_img_file, this_img_file);
