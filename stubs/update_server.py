@@ -1,6 +1,6 @@
 #!/usr/bin/python3
 # Stand-in for the launcher's update server: serves one folder, laid out as the server's tree in
-# shared/JOBS.md, over HTTP (http.server) and, read-only, over FTP (pyftpdlib) on 127.0.0.1.
+# the README, over HTTP (http.server) and, read-only, over FTP (pyftpdlib) on 127.0.0.1.
 # Usage: update_server.py FOLDER HTTP_PORT FTP_PORT
 import functools
 import sys

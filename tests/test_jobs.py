@@ -1,4 +1,4 @@
-# The launcher's jobs (shared/JOBS.md), each checked through the built exe run as the README says,
+# The launcher's jobs, each checked through the built exe run as the README says,
 # against the stand-in update server, in a new install folder.
 import os
 import pathlib
